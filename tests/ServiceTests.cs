@@ -1,15 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
-using WS_WorkerDriver;
 using Xunit;
 
 /// <summary>
 /// WS_WorkerDriver.exe started under mono-service as the README starts it, with a card of the test's own on the reader stand-in
+/// and a key and allowed origin of the test's own in its settings
 /// </summary>
 public class RunningService : IDisposable
 {
@@ -18,11 +21,25 @@ public class RunningService : IDisposable
     public readonly string CardFolder = Path.Combine(Path.GetTempPath(), "card-" + Guid.NewGuid().ToString("N"));
     public readonly string[] Fields = { "张三", "男", "汉", "19900101", "110101199001011234", "北京市东城区东长安街1号", "北京市公安局东城分局", "20200101", "20400101" };
     public readonly byte[] Photo = Guid.NewGuid().ToByteArray();
+    public readonly Dictionary<string, string> Settings = new Dictionary<string, string>
+    {
+        ["PassWordSecret"] = Guid.NewGuid().ToString("N"), ["DesKey"] = Guid.NewGuid().ToString("N").Substring(0, 8),
+        ["AllowedOrigins"] = "http://office.example,http://counter.example"
+    };
     readonly string lockFile = Path.Combine(ExeFolder, "service.lock");
+    readonly string configFile = Path.Combine(ExeFolder, "WS_WorkerDriver.exe.config");
+    readonly string shippedConfig;
 
     public RunningService()
     {
         PutCard();
+        shippedConfig = File.ReadAllText(configFile);
+        XDocument config = XDocument.Parse(shippedConfig);
+        foreach (XElement setting in config.Root.Element("appSettings").Elements("add"))
+        {
+            setting.SetAttributeValue("value", Settings[(string)setting.Attribute("key")]);
+        }
+        config.Save(configFile);
         var start = new ProcessStartInfo("mono-service", "-l:service.lock -d:. WS_WorkerDriver.exe") { WorkingDirectory = ExeFolder, UseShellExecute = false };
         start.EnvironmentVariables["SDTAPI_CARD_DIR"] = CardFolder;
         start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(ExeFolder, "libkernel32.so");
@@ -42,9 +59,18 @@ public class RunningService : IDisposable
         File.WriteAllBytes(Path.Combine(CardFolder, "photo.bmp"), Photo);
     }
 
-    public static string TodaysKey()
+    /// <summary>
+    /// The day's key as a client computes it from the service's settings
+    /// </summary>
+    public string TodaysKey()
     {
-        return new Service_Driver().DesEncrypt("SHARED_SECRET_" + DateTime.Now.ToString("yyyyMMdd"));
+        byte[] iv = { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
+        byte[] day = Encoding.UTF8.GetBytes(Settings["PassWordSecret"] + DateTime.Now.ToString("yyyyMMdd"));
+        using (var des = new DESCryptoServiceProvider())
+        using (ICryptoTransform encryptor = des.CreateEncryptor(Encoding.UTF8.GetBytes(Settings["DesKey"]), iv))
+        {
+            return Convert.ToBase64String(encryptor.TransformFinalBlock(day, 0, day.Length)).Replace("+", "A");
+        }
     }
 
     public string Get(string passWord, WebClient client = null)
@@ -62,6 +88,7 @@ public class RunningService : IDisposable
             Thread.Sleep(500);
         }
         Directory.Delete(CardFolder, true);
+        File.WriteAllText(configFile, shippedConfig);
         Assert.False(File.Exists(lockFile), "the service did not stop");
     }
 }
@@ -81,9 +108,14 @@ public class ServiceTests : IClassFixture<RunningService>
         var client = new WebClient();
         client.Headers["Origin"] = "http://counter.example";
 
-        JObject card = JObject.Parse(service.Get(RunningService.TodaysKey(), client));
+        var otherSite = new WebClient();
+        otherSite.Headers["Origin"] = "http://other.example";
+
+        JObject card = JObject.Parse(service.Get(service.TodaysKey(), client));
+        service.Get(service.TodaysKey(), otherSite);
 
         Assert.Equal("http://counter.example", client.ResponseHeaders["Access-Control-Allow-Origin"]);
+        Assert.Null(otherSite.ResponseHeaders["Access-Control-Allow-Origin"]);
         Assert.True((bool)card["success"]);
         string[] names = { "Name", "Gender", "Folk", "BirthDay", "Code", "Address", "Agency", "ExpireStart", "ExpireEnd" };
         for (int i = 0; i < names.Length; i++)
@@ -101,10 +133,10 @@ public class ServiceTests : IClassFixture<RunningService>
             Assert.Equal("{\"success\":false, \"result\":\"密钥校验不通过！wrong\"}", service.Get("wrong"));
 
             File.Delete(Path.Combine(service.CardFolder, "card.txt"));
-            Assert.Equal("{\"success\":false, \"result\":\"身份证认证失败，请重新放入身份证！\"}", service.Get(RunningService.TodaysKey()));
+            Assert.Equal("{\"success\":false, \"result\":\"身份证认证失败，请重新放入身份证！\"}", service.Get(service.TodaysKey()));
 
             Directory.Delete(service.CardFolder, true);
-            Assert.Equal("{\"success\":false, \"result\":\"阅读设备未连接,请插入设备并安装设备驱动！\"}", service.Get(RunningService.TodaysKey()));
+            Assert.Equal("{\"success\":false, \"result\":\"阅读设备未连接,请插入设备并安装设备驱动！\"}", service.Get(service.TodaysKey()));
         }
         finally
         {

@@ -9,6 +9,7 @@ using System.Data;
 using Lorvania;
 using System.Security.Cryptography;
 using System.IO;
+using System.Configuration;
 
 namespace WS_WorkerDriver
 {
@@ -62,7 +63,7 @@ namespace WS_WorkerDriver
         public Stream ReadCard(string passWord)
         {
             string url = WebOperationContext.Current.IncomingRequest.Headers["Origin"];
-            if (url != null)
+            if (url != null && ConfigurationManager.AppSettings["AllowedOrigins"].Split(',').Contains(url))
             {
                 WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", url);
             }
@@ -70,7 +71,7 @@ namespace WS_WorkerDriver
             string d = "{\"success\":false, \"result\":\"密钥校验不通过！" + passWord + "\"}";
 
             //密钥校验
-            if (passWord.Equals(DesEncrypt("SHARED_SECRET_" + DateTime.Now.ToString("yyyyMMdd"))))
+            if (DesEncrypt(ConfigurationManager.AppSettings["PassWordSecret"] + DateTime.Now.ToString("yyyyMMdd")).Equals(passWord))
             {
                 //读取身份证信息
                 string reStr = ReadCard();
@@ -98,14 +99,19 @@ namespace WS_WorkerDriver
             }
             byte[] key = null;
             byte[] iv = new byte[] { 0X12, 0X34, 0X56, 0X78, 0X90, 0XAB, 0XCD, 0XEF };
-            key = Encoding.UTF8.GetBytes("CHANGEME");
-            DESCryptoServiceProvider des = new DESCryptoServiceProvider();
-            byte[] inputByteArray = Encoding.UTF8.GetBytes(str);
-            MemoryStream mStream = new MemoryStream();
-            CryptoStream cStream = new CryptoStream(mStream, des.CreateEncryptor(key, iv), CryptoStreamMode.Write);
-            cStream.Write(inputByteArray, 0, inputByteArray.Length);
-            cStream.FlushFinalBlock();
-            return Convert.ToBase64String(mStream.ToArray()).Replace("+", "A");
+            key = Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["DesKey"]);
+            using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
+            using (ICryptoTransform encryptor = des.CreateEncryptor(key, iv))
+            {
+                byte[] inputByteArray = Encoding.UTF8.GetBytes(str);
+                MemoryStream mStream = new MemoryStream();
+                using (CryptoStream cStream = new CryptoStream(mStream, encryptor, CryptoStreamMode.Write))
+                {
+                    cStream.Write(inputByteArray, 0, inputByteArray.Length);
+                    cStream.FlushFinalBlock();
+                    return Convert.ToBase64String(mStream.ToArray()).Replace("+", "A");
+                }
+            }
         }
 
 
