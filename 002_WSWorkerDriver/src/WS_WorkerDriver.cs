@@ -167,6 +167,7 @@ namespace WS_WorkerDriver
                         {
                             //***识别到身份证,发出提示声音
                             Beep(2047, 200);
+                            CloseComm();
 
                             //***读取到的是身份证信息
                             DataTable dt = new DataTable();
@@ -198,7 +199,6 @@ namespace WS_WorkerDriver
                             byte[] Pic = File.ReadAllBytes(str.Substring(0, str.LastIndexOf('\\')) + "\\photo.bmp");
                             dt.Rows[0]["image"] = Convert.ToBase64String(Pic);
 
-                            CloseComm();
                             return ToJson(dt).Replace("[", "").Replace("]", "");
                         }
                     }
