@@ -17,7 +17,7 @@ namespace Lorvania.Web
                 wReturn.MajorVersion = argRequest.Browser.MajorVersion;
                 return wReturn;
             }
-            else if (argRequest.UserAgent.IndexOf("Trident/7.0") > -1)
+            else if (argRequest.UserAgent?.IndexOf("Trident/7.0") > -1)
             {
                 // Engine-marker matches get their own enum value, not IE, so callers must test
                 // both values to catch every Internet Explorer.
