@@ -12,7 +12,7 @@ using Xunit;
 
 /// <summary>
 /// WS_WorkerDriver.exe started under mono-service as the README starts it, with a card of the test's own on the reader stand-in
-/// and a key and allowed origin of the test's own in its settings
+/// and a key and allowed origins of the test's own in its settings
 /// </summary>
 public class RunningService : IDisposable
 {
