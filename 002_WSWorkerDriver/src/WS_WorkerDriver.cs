@@ -100,17 +100,15 @@ namespace WS_WorkerDriver
             byte[] key = null;
             byte[] iv = new byte[] { 0X12, 0X34, 0X56, 0X78, 0X90, 0XAB, 0XCD, 0XEF };
             key = Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["DesKey"]);
+            byte[] inputByteArray = Encoding.UTF8.GetBytes(str);
+            MemoryStream mStream = new MemoryStream();
             using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
             using (ICryptoTransform encryptor = des.CreateEncryptor(key, iv))
+            using (CryptoStream cStream = new CryptoStream(mStream, encryptor, CryptoStreamMode.Write))
             {
-                byte[] inputByteArray = Encoding.UTF8.GetBytes(str);
-                MemoryStream mStream = new MemoryStream();
-                using (CryptoStream cStream = new CryptoStream(mStream, encryptor, CryptoStreamMode.Write))
-                {
-                    cStream.Write(inputByteArray, 0, inputByteArray.Length);
-                    cStream.FlushFinalBlock();
-                    return Convert.ToBase64String(mStream.ToArray()).Replace("+", "A");
-                }
+                cStream.Write(inputByteArray, 0, inputByteArray.Length);
+                cStream.FlushFinalBlock();
+                return Convert.ToBase64String(mStream.ToArray()).Replace("+", "A");
             }
         }
 
