@@ -74,14 +74,12 @@ namespace WS_WorkerDriver
             if (DesEncrypt(ConfigurationManager.AppSettings["PassWordSecret"] + DateTime.Now.ToString("yyyyMMdd")).Equals(passWord))
             {
                 //读取身份证信息
-                string reStr = ReadCard();
-
-                return new MemoryStream(Encoding.UTF8.GetBytes(string.Format("{0}", reStr)));//输出数据
+                return new MemoryStream(Encoding.UTF8.GetBytes(ReadCard()));//输出数据
 
             }
             else
             {
-                return new MemoryStream(Encoding.UTF8.GetBytes(string.Format("{0}", d)));//输出数据
+                return new MemoryStream(Encoding.UTF8.GetBytes(d));//输出数据
             }
         }
 
@@ -97,9 +95,8 @@ namespace WS_WorkerDriver
             {
                 return "";
             }
-            byte[] key = null;
             byte[] iv = new byte[] { 0X12, 0X34, 0X56, 0X78, 0X90, 0XAB, 0XCD, 0XEF };
-            key = Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["DesKey"]);
+            byte[] key = Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["DesKey"]);
             byte[] inputByteArray = Encoding.UTF8.GetBytes(str);
             MemoryStream mStream = new MemoryStream();
             using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
@@ -132,9 +129,6 @@ namespace WS_WorkerDriver
                 StringBuilder Agency = new StringBuilder(31);
                 StringBuilder ExpireStart = new StringBuilder(9);
                 StringBuilder ExpireEnd = new StringBuilder(9);
-                char[] SAMID = new char[1];
-                byte[] pMsg = new byte[256];
-                string[] pMsgArray = new string[9];
 
                 int z = InitComm(1001);
                 if (z != 1)
@@ -230,8 +224,7 @@ namespace WS_WorkerDriver
         /// <returns></returns>
         public  string ToJson(DataTable dt)
         {
-            string jsonString = string.Empty;
-            jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(dt);
+            string jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(dt);
             return jsonString.Replace(@"\", "");
         }
 
