@@ -68,7 +68,7 @@ namespace WS_WorkerDriver
                 WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", url);
             }
 
-            string d = "{\"success\":false, \"result\":\"密钥校验不通过！" + passWord + "\"}";
+            string rejected = "{\"success\":false, \"result\":\"密钥校验不通过！" + passWord + "\"}";
 
             //密钥校验
             if (DesEncrypt(ConfigurationManager.AppSettings["PassWordSecret"] + DateTime.Now.ToString("yyyyMMdd")).Equals(passWord))
@@ -79,7 +79,7 @@ namespace WS_WorkerDriver
             }
             else
             {
-                return new MemoryStream(Encoding.UTF8.GetBytes(d));//输出数据
+                return new MemoryStream(Encoding.UTF8.GetBytes(rejected));//输出数据
             }
         }
 
@@ -130,16 +130,16 @@ namespace WS_WorkerDriver
                 StringBuilder ExpireStart = new StringBuilder(9);
                 StringBuilder ExpireEnd = new StringBuilder(9);
 
-                int z = InitComm(1001);
-                if (z != 1)
+                int initResult = InitComm(1001);
+                if (initResult != 1)
                 {
                     s = "{\"success\":false, \"result\":\"阅读设备未连接,请插入设备并安装设备驱动！\"}";
                     return s;
                 }
                 else
                 {
-                    int q = Authenticate();
-                    if (q != 1)
+                    int authResult = Authenticate();
+                    if (authResult != 1)
                     {
                         CloseComm();
                         s = "{\"success\":false, \"result\":\"身份证认证失败，请重新放入身份证！\"}";
@@ -187,8 +187,8 @@ namespace WS_WorkerDriver
                             dt.Rows[0]["ExpireStart"] = ExpireStart.ToString().Trim();
                             dt.Rows[0]["ExpireEnd"] = ExpireEnd.ToString().Trim();
 
-                            string str = GetCurPath();
-                            byte[] Pic = File.ReadAllBytes(str.Substring(0, str.LastIndexOf('\\')) + "\\photo.bmp");
+                            string dllPath = GetCurPath();
+                            byte[] Pic = File.ReadAllBytes(dllPath.Substring(0, dllPath.LastIndexOf('\\')) + "\\photo.bmp");
                             dt.Rows[0]["image"] = Convert.ToBase64String(Pic);
 
                             return ToJson(dt).Replace("[", "").Replace("]", "");
@@ -210,10 +210,10 @@ namespace WS_WorkerDriver
         public string GetCurPath()
         {
             //"Sdtapi.dll" 是dll文件的名称
-            IntPtr intPtr = GetModuleHandle("Sdtapi.dll");
+            IntPtr moduleHandle = GetModuleHandle("Sdtapi.dll");
             StringBuilder filename = new StringBuilder(1000);
             int nSize = 10000;
-            GetModuleFileName(intPtr, filename, nSize);
+            GetModuleFileName(moduleHandle, filename, nSize);
             return filename.ToString(); //在这里返回完整的路径
         }
 
