@@ -30,18 +30,18 @@ namespace WS_WorkerDriver {
                 serviceController.Start();
 
                 //安装驱动
-			    string dllpath = Context.Parameters["targetdir"];//读取安装路径
+			    string installPath = Context.Parameters["targetdir"];//读取安装路径
 				ProcessStartInfo StartInfo;
 				//取得系统是多少位
 				if (GetOSBit() == 32) {
 					//安装32位驱动
-					StartInfo = new ProcessStartInfo(dllpath + "\\USB_x32.exe");//指定要启动进程的名称
+					StartInfo = new ProcessStartInfo(installPath + "\\USB_x32.exe");//指定要启动进程的名称
 				}
 				else {
 					//安装64位驱动
-					StartInfo = new ProcessStartInfo(dllpath + "\\USB-x64.msi");//指定要启动进程的名称
+					StartInfo = new ProcessStartInfo(installPath + "\\USB-x64.msi");//指定要启动进程的名称
 				}
-				Process a = Process.Start(StartInfo);//启动进程
+				Process.Start(StartInfo);//启动进程
             }
             catch (Exception) {
                 
